@@ -177,7 +177,7 @@ public partial class MatchDetailWindow : Window
                         InventoryId = item.InventoryId,
                         PartsNumber = item.PartNumber,
                         Description = item.PartDescription,
-                        Price = item.Price,
+                        Price = (double)item.Price,
                         Source = item.Source,
                         PnId = item.PnId
                     };
@@ -322,6 +322,6 @@ public class MatchDetailItem
     public long? InventoryId { get; set; }
     public long? PnId { get; set; }
     public int Qty { get; set; }
-    public double Price { get; set; }
-    public double Cost { get; set; }
+    public decimal Price { get; set; }
+    public decimal Cost { get; set; }
 }

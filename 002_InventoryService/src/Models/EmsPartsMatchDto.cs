@@ -22,6 +22,18 @@ namespace InventoryService.Models
         public string Make { get; set; } = string.Empty;
     }
 
+    public class PartsMatchClientInfo
+    {
+        [JsonPropertyName("clientName")]
+        public string ClientName { get; set; } = string.Empty;
+
+        [JsonPropertyName("contactPerson")]
+        public string ContactPerson { get; set; } = string.Empty;
+
+        [JsonPropertyName("contactNumber")]
+        public string ContactNumber { get; set; } = string.Empty;
+    }
+
     public class PartsMatchVendorInfo
     {
         [JsonPropertyName("vendorId")]
@@ -209,5 +221,17 @@ namespace InventoryService.Models
     {
         public string? ClientId { get; set; }
         public int InventoryBackScanDays { get; set; }
+    }
+
+    /// <summary>
+    /// The login body. Like the response, it has no JsonPropertyName attributes: the server reads
+    /// ClientId and ClientSecret by these names.
+    /// </summary>
+    public class InventoryLoginRequest
+    {
+        public string ClientId { get; set; } = string.Empty;
+        public string ClientSecret { get; set; } = string.Empty;
+        public string Workstation { get; set; } = string.Empty;
+        public string MachineId { get; set; } = string.Empty;
     }
 }

@@ -78,4 +78,45 @@ namespace InventoryService.Models
         [JsonPropertyName("partsItemList")]
         public List<PartsItemDto> PartsItemList { get; set; } = new List<PartsItemDto>();
     }
+
+    /// <summary>
+    /// One estimate line as read from the .LIN file. Price stays null when the file gives none.
+    /// </summary>
+    public class PartsItemDto
+    {
+        [JsonPropertyName("lineNumber")]
+        public int LineNumber { get; set; }
+
+        [JsonPropertyName("qty")]
+        public int Qty { get; set; }
+
+        [JsonPropertyName("desc")]
+        public string Desc { get; set; } = string.Empty;
+
+        [JsonPropertyName("partsNum")]
+        public string PartsNum { get; set; } = string.Empty;
+
+        [JsonPropertyName("cleanPn")]
+        public string CleanPn { get; set; } = string.Empty;
+
+        [JsonPropertyName("type")]
+        public string Type { get; set; } = string.Empty;
+
+        [JsonPropertyName("price")]
+        public double? Price { get; set; }
+    }
+
+    /// <summary>
+    /// Vehicle and claim details of one estimate, read from its .VEH and .AD1 files. Every field
+    /// stays empty when its file or value is missing.
+    /// </summary>
+    public class VehicleHeader
+    {
+        public string Year { get; set; } = string.Empty;
+        public string Make { get; set; } = string.Empty;
+        public string Model { get; set; } = string.Empty;
+        public string Vin { get; set; } = string.Empty;
+        public string Insurer { get; set; } = string.Empty;
+        public string ClaimNumber { get; set; } = string.Empty;
+    }
 }

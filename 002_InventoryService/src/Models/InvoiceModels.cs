@@ -174,6 +174,54 @@ namespace InventoryService.Models
         public List<InvoicePreferenceSupplier> Suppliers { get; set; } = new List<InvoicePreferenceSupplier>();
     }
 
+    /// <summary>
+    /// One supplier the client invoices as. Id is null until the portal has stored it.
+    /// </summary>
+    public class InvoicePreferenceSupplier
+    {
+        [JsonPropertyName("id")]
+        public long? Id { get; set; }
+
+        [JsonPropertyName("clientId")]
+        public string ClientId { get; set; } = string.Empty;
+
+        [JsonPropertyName("companyName")]
+        public string CompanyName { get; set; } = string.Empty;
+
+        [JsonPropertyName("companyAddress1")]
+        public string CompanyAddress1 { get; set; } = string.Empty;
+
+        [JsonPropertyName("companyAddress2")]
+        public string CompanyAddress2 { get; set; } = string.Empty;
+
+        [JsonPropertyName("companyCity")]
+        public string CompanyCity { get; set; } = string.Empty;
+
+        [JsonPropertyName("companyZip")]
+        public string CompanyZip { get; set; } = string.Empty;
+
+        [JsonPropertyName("companyProvince")]
+        public string CompanyProvince { get; set; } = string.Empty;
+
+        [JsonPropertyName("companyPhone")]
+        public string CompanyPhone { get; set; } = string.Empty;
+
+        [JsonPropertyName("companyEmail")]
+        public string CompanyEmail { get; set; } = string.Empty;
+
+        [JsonPropertyName("supplierTaxId")]
+        public string SupplierTaxId { get; set; } = string.Empty;
+
+        [JsonPropertyName("supplierTaxName")]
+        public string SupplierTaxName { get; set; } = string.Empty;
+
+        [JsonPropertyName("supplierTaxRate")]
+        public double SupplierTaxRate { get; set; }
+
+        [JsonPropertyName("isDefault")]
+        public bool IsDefault { get; set; }
+    }
+
     public class InvoicePreferenceClient
     {
         [JsonPropertyName("id")]
@@ -272,6 +320,36 @@ namespace InventoryService.Models
 
         [JsonPropertyName("supplierTaxId")]
         public string SupplierTaxId { get; set; } = string.Empty;
+    }
+
+    public class IssueInvoiceResponse
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        /// <summary>
+        /// Null when nothing was issued; the PDF can only be fetched by this id.
+        /// </summary>
+        [JsonPropertyName("invoiceId")]
+        public long? InvoiceId { get; set; }
+
+        [JsonPropertyName("message")]
+        public string Message { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// One tax of a province or state. Rate is a percentage, so 13 means 13%.
+    /// </summary>
+    public class Tax
+    {
+        [JsonPropertyName("provinceState")]
+        public string ProvinceState { get; set; } = string.Empty;
+
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+
+        [JsonPropertyName("rate")]
+        public double Rate { get; set; }
     }
 
     /// <summary>
