@@ -22,6 +22,9 @@ namespace InventoryService.Services
         private readonly System.Drawing.Icon _normalIcon;
         private readonly System.Drawing.Icon? _alertIcon;
         private readonly System.Drawing.Icon? _errorIcon;
+        private readonly InventoryScanner _scanner;
+        private RealtimeFolderMonitor? _folderMonitor;
+        private System.Threading.Timer? _scanTimer;
 
         public bool HasError { get; private set; }
         public string? LastErrorMessage { get; private set; }
@@ -72,6 +75,14 @@ namespace InventoryService.Services
 
             _watchTimer = new System.Timers.Timer(10000);
             _watchTimer.Elapsed += WatchTimer_Elapsed;
+
+            _scanner = new InventoryScanner(_config);
+            _scanner.OnEstimateProcessed += HandleEstimateProcessed;
+            _scanner.OnError += (title, message) =>
+            {
+                HasError = true;
+                LastErrorMessage = $"{title}: {message}";
+            };
         }
 
         public void Start()
@@ -80,6 +91,16 @@ namespace InventoryService.Services
             _lastNotificationTime = DateTime.MinValue;
             _watchTimer.Start();
 
+            // The folders are read on every start, so a restart after Configuration watches the
+            // folders saved since.
+            HasError = false;
+            LastErrorMessage = null;
+            _folderMonitor = new RealtimeFolderMonitor(_scanner.GetMonitoredFolders());
+            _folderMonitor.OnFileGroupReadyAsync += async linFile => await _scanner.ProcessSingleFileAsync(linFile);
+            // A full scan now, then every ScanInterval minutes, catches what the file events missed.
+            _scanTimer = new System.Threading.Timer(_ => _ = _scanner.RunScanAsync(), null, TimeSpan.Zero, TimeSpan.FromMinutes(GetScanIntervalFromRegistry()));
+            _ = _scanner.RunCleanupAsync();
+
             UpdateStatusUI("Running (UI)");
             UpdateTrayIconTooltip();
         }
@@ -87,6 +108,10 @@ namespace InventoryService.Services
         public void Stop()
         {
             _watchTimer.Stop();
+            _scanTimer?.Dispose();
+            _scanTimer = null;
+            _folderMonitor?.Dispose();
+            _folderMonitor = null;
             UpdateStatusUI("Stopped");
         }
 
@@ -225,6 +250,8 @@ namespace InventoryService.Services
             _notificationStore.Clear();
             _lastNotificationTime = DateTime.MinValue;
             _hasSnoozedNotificationPending = false;
+            // The error was just shown, so it no longer holds back the match results.
+            HasError = false;
             UpdateTrayIconTooltip();
         }
 
@@ -276,6 +303,16 @@ namespace InventoryService.Services
             }
             catch { }
             return true;
+        }
+
+        /// <summary>
+        /// The Configuration window keeps ScanInterval between 10 and 30 minutes; anything else
+        /// counts as the default 10.
+        /// </summary>
+        private int GetScanIntervalFromRegistry()
+        {
+            string? val = RegistryService.ReadValue("ScanInterval");
+            return int.TryParse(val, out int interval) && interval >= 10 && interval <= 30 ? interval : 10;
         }
 
         private int GetRepeatNotificationIntervalFromRegistry()
