@@ -19,12 +19,16 @@ public class PortalJobsTests : IAsyncLifetime
     public async Task DisposeAsync() => await _env.DisposeAsync();
 
     [Fact]
-    public async Task CredentialsAreCheckedAgainstThePortal()
+    public async Task ConfigurationChecksTheCredentialsAndRegistersTheInstallation()
     {
         var portal = new PortalService(_env.Config);
+        var cloud = new CloudSyncService(_env.Config);
 
         Assert.True(await portal.VerifyCredentialsAsync(TestEnvironment.ClientId, TestEnvironment.ClientKey));
         Assert.False(await portal.VerifyCredentialsAsync(TestEnvironment.ClientId, "wrong-key"));
+        Assert.EndsWith("inventory-C100", (await cloud.RegisterInstallationAsync(TestEnvironment.ClientId, TestEnvironment.ClientKey))!.QueueUrl);
+        // A refused registration only makes the window warn.
+        Assert.Null(await cloud.RegisterInstallationAsync(TestEnvironment.ClientId, "wrong-key"));
     }
 
     [Fact]
