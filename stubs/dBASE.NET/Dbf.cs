@@ -14,8 +14,8 @@ namespace dBASE.NET;
 public class DbfField
 {
     public string Name { get; internal set; } = string.Empty;
-    public char Type { get; internal set; }
-    public int Length { get; internal set; }
+    internal char Type { get; set; }
+    internal int Length { get; set; }
     internal int Offset { get; set; }
 }
 
