@@ -61,6 +61,9 @@ public sealed class StoredInvoice
     public long Id { get; set; }
     public string ClientId { get; set; } = "";
     public InvoiceBody Body { get; set; } = new();
+    /// <summary>What the issue took off the part's stock; a void with returnQty puts it back.</summary>
+    public int ReducedQty { get; set; }
+    public bool Voided { get; set; }
 }
 
 public sealed class SupportCase
@@ -103,6 +106,8 @@ public sealed class PortalState
     public Dictionary<string, List<QueuedMessage>> Queues { get; } = new();
     /// <summary>Queue access keys handed out at registration, with the client each belongs to.</summary>
     public Dictionary<string, string> AccessKeys { get; } = new();
+    /// <summary>Web tokens handed out for the portal's login page, with the client each belongs to.</summary>
+    public Dictionary<string, string> WebTokens { get; } = new();
 
     public long NextId() => Interlocked.Increment(ref _nextId);
 

@@ -1,12 +1,15 @@
 // Stand-in for the vendor's portal/API server and the SQS queue it sends match notifications on,
 // which cannot be had here. An in-memory minimal API, seeded from seed.json, serving just the
-// routes that the program's non-UI code calls. Every route checks the caller against the seeded
-// clients (pk-client-id/client-key headers, the login body, or a queue access key from the
-// registration) and answers 401 otherwise. Start it with
+// routes that the program calls, the windows' own routes included. Every route checks the caller
+// against the seeded clients (pk-client-id/client-key headers, the login or web-token body, a web
+// token, or a queue access key from the registration) and answers 401 otherwise. Start it with
 //   dotnet run --project stubs/PortalStandIn -- --urls http://127.0.0.1:5080
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using PortalStandIn;
 
@@ -17,6 +20,10 @@ namespace PortalStandIn
     public sealed record LoginBody(string? ClientId, string? ClientSecret);
     public sealed record LineBody(int LineNumber, string? CleanPn, string? Type);
     public sealed record UploadBody(string FileName, string Year, string Make, string Model, string Vin, string LastModified, List<LineBody>? PartsItemList);
+    public sealed record WebTokenBody(string? ClientId, string? AccessKey);
+    public sealed record HistoryBody(string? Vin, string? File, [property: JsonPropertyName("pn_id")] long? PnId);
+    public sealed record InvoiceSearchBody(string? Vin, long? InvoiceNumber, DateTime? StartDate, DateTime? EndDate);
+    public sealed record InvoiceVoidBody(long Id, bool ReturnQty);
     public sealed record SearchBody(DateTime? StartDate, DateTime? EndDate, string? Vin, string? Year, string? Make, string? Model, bool IncludeNoMatches, int Limit);
 
     public static class PortalApp
@@ -34,10 +41,35 @@ namespace PortalStandIn
                 state.FindClient(request.Headers["pk-client-id"], request.Headers["client-key"]);
             IResult Denied() => Results.Text("Unknown client id or key.", statusCode: 401);
 
-            app.MapPost(app.Configuration["Api:PkPortalAuthPath"] ?? "/api/service/inventory-service/auth", (LoginBody login) =>
+            var authPath = app.Configuration["Api:PkPortalAuthPath"] ?? "/api/service/inventory-service/auth";
+            app.MapPost(authPath, (LoginBody login) =>
                 state.FindClient(login.ClientId, login.ClientSecret) is { } client
                     ? Results.Ok(new { client.ClientId, client.InventoryBackScanDays })
                     : Denied());
+
+            // The web token sits beside the login, as the program builds its path; the browser then
+            // takes it to the portal's login page, which here only says who signed in and where to.
+            app.MapPost(authPath.Replace("/auth", "/web-token"), (WebTokenBody body) =>
+            {
+                if (state.FindClient(body.ClientId, body.AccessKey) is not { } client) return Denied();
+                var token = RandomNumberGenerator.GetHexString(32);
+                lock (state.Sync)
+                {
+                    state.WebTokens[token] = client.ClientId;
+                }
+                return Results.Ok(new { token });
+            });
+
+            app.MapGet("/inventory-service/login", (string? token, string? redirect) =>
+            {
+                lock (state.Sync)
+                {
+                    if (token == null || !state.WebTokens.TryGetValue(token, out var clientId))
+                        return Results.Text("Unknown web token.", statusCode: 401);
+                    var client = state.Seed.Clients.First(c => c.ClientId == clientId);
+                    return Results.Text($"Portal stand-in: signed in as {client.ClientId} ({client.ClientName}). Page: {redirect ?? "/"}");
+                }
+            });
 
             app.MapPost("/v5/inventory-collect-parts", async (HttpRequest request) =>
             {
@@ -132,9 +164,57 @@ namespace PortalStandIn
             app.MapGet("/v5/invoice-preference-v2", (HttpRequest request) =>
             {
                 if (Caller(request) is not { } client) return Denied();
-                return state.Seed.InvoicePreferences.TryGetValue(client.ClientId, out var preference)
-                    ? Results.Content(preference.ToJsonString(), "application/json")
-                    : Results.Ok(new { client = new { clientId = client.ClientId }, suppliers = Array.Empty<object>() });
+                lock (state.Sync)
+                {
+                    return Results.Content(Preference(state, client.ClientId).ToJsonString(), "application/json");
+                }
+            });
+
+            // A supplier without an id is added under a new one; one with the id of the caller's
+            // supplier replaces it. The window reads the id back as a bare number.
+            app.MapPost("/v5/invoice-preference-supplier", (HttpRequest request, JsonObject supplier) =>
+            {
+                if (Caller(request) is not { } client) return Denied();
+                lock (state.Sync)
+                {
+                    var suppliers = Preference(state, client.ClientId)["suppliers"]!.AsArray();
+                    var id = supplier["id"]?.GetValue<long>();
+                    var existing = suppliers.FirstOrDefault(s => id != null && s!["id"]?.GetValue<long>() == id);
+                    if (id != null && existing == null)
+                        return Results.Text($"Supplier {id} was not found.", statusCode: 404);
+                    supplier["id"] = id ??= state.NextId();
+                    supplier["clientId"] = client.ClientId;
+                    if (existing != null)
+                        suppliers[suppliers.IndexOf(existing)] = supplier;
+                    else
+                        suppliers.Add(supplier);
+                    return Results.Text(id.ToString());
+                }
+            });
+
+            app.MapDelete("/v5/invoice-preference-supplier/{id:long}", (HttpRequest request, long id) =>
+            {
+                if (Caller(request) is not { } client) return Denied();
+                lock (state.Sync)
+                {
+                    var suppliers = Preference(state, client.ClientId)["suppliers"]!.AsArray();
+                    var existing = suppliers.FirstOrDefault(s => s!["id"]?.GetValue<long>() == id);
+                    if (existing == null)
+                        return Results.Text($"Supplier {id} was not found.", statusCode: 404);
+                    suppliers.Remove(existing);
+                    return Results.Ok();
+                }
+            });
+
+            app.MapPost("/v5/invoice-preference-client", (HttpRequest request, JsonObject billShipTo) =>
+            {
+                if (Caller(request) is not { } client) return Denied();
+                billShipTo["clientId"] = client.ClientId;
+                lock (state.Sync)
+                {
+                    Preference(state, client.ClientId)["client"] = billShipTo;
+                }
+                return Results.Ok();
             });
 
             app.MapGet("/v4/tax-rate", (HttpRequest request) =>
@@ -152,9 +232,10 @@ namespace PortalStandIn
                         return Results.Text($"Invoice number {invoice.InvoiceNumber} is already used.", statusCode: 409);
 
                     var part = state.Seed.Parts.FirstOrDefault(p => p.InventoryId == invoice.InventoryId);
-                    if (invoice.ReduceInventory && part != null)
-                        part.Qty = Math.Max(0, part.Qty - invoice.Qty);
-                    var stored = new StoredInvoice { Id = state.NextId(), ClientId = client.ClientId, Body = invoice };
+                    var reducedQty = invoice.ReduceInventory && part != null ? Math.Min(part.Qty, invoice.Qty) : 0;
+                    if (part != null)
+                        part.Qty -= reducedQty;
+                    var stored = new StoredInvoice { Id = state.NextId(), ClientId = client.ClientId, Body = invoice, ReducedQty = reducedQty };
                     state.Invoices.Add(stored);
                     return Results.Ok(new { success = true, invoiceId = stored.Id, message = $"Invoice {invoice.InvoiceNumber} issued." });
                 }
@@ -169,6 +250,59 @@ namespace PortalStandIn
                     stored = state.Invoices.FirstOrDefault(i => i.Id == id && i.ClientId == client.ClientId);
                 }
                 return stored == null ? Results.NotFound() : Results.File(Pdf.ForInvoice(stored.Body, isPreview: false), "application/pdf");
+            });
+
+            // The invoices already issued for one estimate line's part, voided ones marked, and the
+            // number the next invoice should take.
+            app.MapPost("/v4/invoice-history", (HttpRequest request, HistoryBody history) =>
+            {
+                if (Caller(request) is not { } client) return Denied();
+                lock (state.Sync)
+                {
+                    var issued = state.Invoices.Where(i => i.ClientId == client.ClientId).ToList();
+                    var invoices = issued
+                        .Where(i => string.Equals(i.Body.Vin, history.Vin, StringComparison.OrdinalIgnoreCase)
+                            && string.Equals(i.Body.EmsFileName, history.File, StringComparison.OrdinalIgnoreCase)
+                            && PartOf(state, i)?.PnId == history.PnId)
+                        .Select(i => new { invoice_number = i.Body.InvoiceNumber.ToString(), voided = i.Voided, qty = i.Body.Qty })
+                        .ToList();
+                    long? nextInvoiceNumber = issued.Count > 0 ? issued.Max(i => i.Body.InvoiceNumber) + 1 : null;
+                    return Results.Json(new { invoices, nextInvoiceNumber },
+                        new JsonSerializerOptions(Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
+                }
+            });
+
+            app.MapPost("/v4/invoice-search", (HttpRequest request, InvoiceSearchBody search) =>
+            {
+                if (Caller(request) is not { } client) return Denied();
+                lock (state.Sync)
+                {
+                    return Results.Ok(state.Invoices
+                        .Where(i => i.ClientId == client.ClientId)
+                        .Where(i => string.IsNullOrWhiteSpace(search.Vin) || i.Body.Vin.Contains(search.Vin.Trim(), StringComparison.OrdinalIgnoreCase))
+                        .Where(i => search.InvoiceNumber == null || i.Body.InvoiceNumber == search.InvoiceNumber)
+                        .Where(i => search.StartDate == null || InvoiceDay(i) >= search.StartDate.Value.Date)
+                        .Where(i => search.EndDate == null || InvoiceDay(i) <= search.EndDate.Value.Date)
+                        .Select(i => InvoiceRow(state, i))
+                        .ToList());
+                }
+            });
+
+            app.MapPost("/v4/invoice-void", (HttpRequest request, InvoiceVoidBody voiding) =>
+            {
+                if (Caller(request) is not { } client) return Denied();
+                lock (state.Sync)
+                {
+                    var stored = state.Invoices.FirstOrDefault(i => i.Id == voiding.Id && i.ClientId == client.ClientId);
+                    if (stored == null)
+                        return Results.Text($"Invoice {voiding.Id} was not found.", statusCode: 404);
+                    if (stored.Voided)
+                        return Results.Text($"Invoice {stored.Body.InvoiceNumber} is already voided.", statusCode: 409);
+                    stored.Voided = true;
+                    if (voiding.ReturnQty && PartOf(state, stored) is { } part)
+                        part.Qty += stored.ReducedQty;
+                    return Results.Text("success");
+                }
             });
 
             app.MapPost("/v5/support-cases", async (HttpRequest request) =>
@@ -326,6 +460,39 @@ namespace PortalStandIn
             if (!state.Queues.TryGetValue(clientId, out var queue))
                 state.Queues[clientId] = queue = new List<QueuedMessage>();
             return queue;
+        }
+
+        // The caller's bill-to/ship-to and suppliers; a client with none seeded starts with none.
+        private static JsonObject Preference(PortalState state, string clientId)
+        {
+            if (!state.Seed.InvoicePreferences.TryGetValue(clientId, out var preference))
+                state.Seed.InvoicePreferences[clientId] = preference = new JsonObject
+                {
+                    ["client"] = new JsonObject { ["clientId"] = clientId },
+                    ["suppliers"] = new JsonArray()
+                };
+            return preference;
+        }
+
+        private static InventoryPart? PartOf(PortalState state, StoredInvoice invoice) =>
+            state.Seed.Parts.FirstOrDefault(p => p.InventoryId == invoice.Body.InventoryId);
+
+        // The window sends the invoice date as yyyy-MM-ddTHH:mm:ss; the search filters on its day.
+        private static DateTime? InvoiceDay(StoredInvoice invoice) =>
+            DateTime.TryParse(invoice.Body.InvoiceDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date.Date : null;
+
+        // An issued invoice in the program's Invoice wire names; the part fills what the issue
+        // request does not carry.
+        private static object InvoiceRow(PortalState state, StoredInvoice i)
+        {
+            var part = PartOf(state, i);
+            return new
+            {
+                i.Id, pnId = part?.PnId, i.Body.InventoryId, i.Body.InvoiceNumber, i.Body.Vin, i.Body.EmsFileName,
+                i.Body.Description, partsNumber = i.Body.PartsNumber.Length > 0 ? i.Body.PartsNumber : part?.PartsNumber ?? "",
+                i.Body.InvoicePreference, i.Body.Qty, i.Body.Price, i.Body.InvoiceDate,
+                taxes = i.Body.Taxes ?? new List<TaxLine>(), i.ReducedQty, voided = i.Voided
+            };
         }
 
         private static object Summary(Upload u) => new

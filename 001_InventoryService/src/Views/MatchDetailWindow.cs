@@ -248,7 +248,7 @@ public partial class MatchDetailWindow : Window
                     AppLogger.Info($"Getting web token for photo: {url}");
 
                     using var client = new HttpClient();
-                    var authBody = new { clientId, key = clientKey };
+                    var authBody = new { clientId, accessKey = clientKey };
                     var content = new StringContent(JsonSerializer.Serialize(authBody), Encoding.UTF8, "application/json");
                     var response = await client.PostAsync(url, content);
 
