@@ -231,7 +231,7 @@ namespace PortalStandIn
                     if (state.Invoices.Any(i => i.ClientId == client.ClientId && i.Body.InvoiceNumber == invoice.InvoiceNumber))
                         return Results.Text($"Invoice number {invoice.InvoiceNumber} is already used.", statusCode: 409);
 
-                    var part = state.Seed.Parts.FirstOrDefault(p => p.InventoryId == invoice.InventoryId);
+                    var part = PartOf(state, invoice.InventoryId);
                     var reducedQty = invoice.ReduceInventory && part != null ? Math.Min(part.Qty, invoice.Qty) : 0;
                     if (part != null)
                         part.Qty -= reducedQty;
@@ -263,7 +263,7 @@ namespace PortalStandIn
                     var invoices = issued
                         .Where(i => string.Equals(i.Body.Vin, history.Vin, StringComparison.OrdinalIgnoreCase)
                             && string.Equals(i.Body.EmsFileName, history.File, StringComparison.OrdinalIgnoreCase)
-                            && PartOf(state, i)?.PnId == history.PnId)
+                            && PartOf(state, i.Body.InventoryId)?.PnId == history.PnId)
                         .Select(i => new { invoice_number = i.Body.InvoiceNumber.ToString(), voided = i.Voided, qty = i.Body.Qty })
                         .ToList();
                     long? nextInvoiceNumber = issued.Count > 0 ? issued.Max(i => i.Body.InvoiceNumber) + 1 : null;
@@ -299,7 +299,7 @@ namespace PortalStandIn
                     if (stored.Voided)
                         return Results.Text($"Invoice {stored.Body.InvoiceNumber} is already voided.", statusCode: 409);
                     stored.Voided = true;
-                    if (voiding.ReturnQty && PartOf(state, stored) is { } part)
+                    if (voiding.ReturnQty && PartOf(state, stored.Body.InventoryId) is { } part)
                         part.Qty += stored.ReducedQty;
                     return Results.Text("success");
                 }
@@ -474,8 +474,8 @@ namespace PortalStandIn
             return preference;
         }
 
-        private static InventoryPart? PartOf(PortalState state, StoredInvoice invoice) =>
-            state.Seed.Parts.FirstOrDefault(p => p.InventoryId == invoice.Body.InventoryId);
+        private static InventoryPart? PartOf(PortalState state, long? inventoryId) =>
+            state.Seed.Parts.FirstOrDefault(p => p.InventoryId == inventoryId);
 
         // The window sends the invoice date as yyyy-MM-ddTHH:mm:ss; the search filters on its day.
         private static DateTime? InvoiceDay(StoredInvoice invoice) =>
@@ -485,7 +485,7 @@ namespace PortalStandIn
         // request does not carry.
         private static object InvoiceRow(PortalState state, StoredInvoice i)
         {
-            var part = PartOf(state, i);
+            var part = PartOf(state, i.Body.InventoryId);
             return new
             {
                 i.Id, pnId = part?.PnId, i.Body.InventoryId, i.Body.InvoiceNumber, i.Body.Vin, i.Body.EmsFileName,
