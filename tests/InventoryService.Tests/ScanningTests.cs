@@ -57,6 +57,29 @@ public class ScanningTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AFailedFileIsRetriedByTheNextScanBesideItsEarlierResult()
+    {
+        WriteEstimateWithOneMatch("EST305");
+        await new InventoryScanner(_env.Config).RunScanAsync();
+        // The estimate is written again and its upload fails: a failure row without a vehicle
+        // header now stands beside the success row, newer than the file.
+        WriteEstimateWithOneMatch("EST305");
+        RegistryService.SaveValue("ClientKey", "wrong-key");
+        await new InventoryScanner(_env.Config).ProcessSingleFileAsync(Path.Combine(_env.Folder, "EST305.LIN"));
+        RegistryService.SaveValue("ClientKey", TestEnvironment.ClientKey);
+        var scanner = new InventoryScanner(_env.Config);
+        var errors = new List<string>();
+        scanner.OnError += (title, message) => errors.Add(message);
+
+        await scanner.RunScanAsync();
+
+        Assert.Empty(errors);
+        var rows = StoredResults();
+        var failure = Assert.Single(rows, r => !r.IsSuccess);
+        Assert.True(Assert.Single(rows, r => r.IsSuccess).UpdatedAt > failure.UpdatedAt);
+    }
+
+    [Fact]
     public async Task AVehicleWithoutYearMakeAndModelIsStoredAsAFailure()
     {
         WriteEstimateWithOneMatch("EST301");
@@ -105,17 +128,23 @@ public class ScanningTests : IAsyncLifetime
     [Fact]
     public async Task TheRealtimeMonitorHandsOnTheLinFileOnceTheGroupIsQuiet()
     {
-        var ready = new TaskCompletionSource<string>();
+        var handedOn = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        var both = new TaskCompletionSource();
         using var monitor = new RealtimeFolderMonitor(new[] { _env.Folder });
         monitor.OnFileGroupReadyAsync += path =>
         {
-            ready.TrySetResult(path);
+            handedOn.Enqueue(path);
+            if (handedOn.Count == 2) both.TrySetResult();
             return Task.CompletedTask;
         };
 
         WriteEstimateWithOneMatch("EST304");
+        // A LIN name ending in V, like a vehicle file's, is still the whole estimate name.
+        var lin = Path.Combine(_env.Folder, "EST30V.LIN");
+        DbfFile.Write(lin, DbfFile.LinFields, new object?[] { 1, 1, "GRILLE", "53111-99999", "PAN", 80 });
 
-        Assert.Equal(Path.Combine(_env.Folder, "EST304.LIN"), await ready.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        await both.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(new[] { lin, Path.Combine(_env.Folder, "EST304.LIN") }.Order(), handedOn.Order());
     }
 
     [Fact]

@@ -185,10 +185,15 @@ public class InventoryScanner
                 
                 // 성능 최적화: 데이터베이스에서 전체 결과를 메모리로 한 번에 가져옴
                 using var dbContext = new InventoryContext();
-                // All stored results are loaded once per folder and keyed by estimate file name,
-                // ignoring case. This avoids one query per file.
-                var dbResults = await dbContext.EmsInventoryResults
-                    .ToDictionaryAsync(r => r.EstimateFile, r => r.UpdatedAt, StringComparer.OrdinalIgnoreCase);
+                // All successful results are loaded once per folder and keyed by estimate file name,
+                // ignoring case, with the latest UpdatedAt of the file's rows. This avoids one query
+                // per file. One file can have several rows, one per Vin.
+                var dbResults = (await dbContext.EmsInventoryResults
+                    .Where(r => r.IsSuccess)
+                    .Select(r => new { r.EstimateFile, r.UpdatedAt })
+                    .ToListAsync())
+                    .GroupBy(r => r.EstimateFile, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => g.Max(r => r.UpdatedAt), StringComparer.OrdinalIgnoreCase);
 
                  foreach (var file in files)
                  {
@@ -197,8 +202,9 @@ public class InventoryScanner
                      // 파일 수정 시간 비교
                      var lastWrite = new FileInfo(file).LastWriteTime;
                      
-                     // A file is picked up when no row exists for its name, or when the file was
-                     // written after the row's UpdatedAt. UpdatedAt is stamped with DateTime.Now
+                     // A file is picked up when no successful row exists for its name, or when the
+                     // file was written after the row's UpdatedAt, so a failed file is tried again
+                     // on the next scan. UpdatedAt is stamped with DateTime.Now
                      // when the file is processed. So a file written at 10:00 and processed at
                      // 10:05 is skipped on later scans until it is written again. Both values are
                      // local time.
@@ -229,7 +235,7 @@ public class InventoryScanner
             using var dbContext = new InventoryContext();
             // This is checked again per file because ProcessSingleFileAsync is public and may have
             // stored a newer result since the candidate list was built.
-            var existing = await dbContext.EmsInventoryResults.FirstOrDefaultAsync(r => r.EstimateFile == fileName);
+            var existing = await dbContext.EmsInventoryResults.FirstOrDefaultAsync(r => r.EstimateFile == fileName && r.IsSuccess && r.UpdatedAt >= lastWrite);
             
             // 캐시된 결과가 있고 파일 수정 시간이 캐시 시점나 같거나 이전이면 건너뜀
             if (existing != null && lastWrite <= existing.UpdatedAt)
@@ -288,17 +294,19 @@ public class InventoryScanner
             var fileName = Path.GetFileNameWithoutExtension(file);
             
             var folder = Path.GetDirectoryName(file) ?? "";
-            // The uppercase extension is tried first, then lowercase. Any file starting with the
-            // estimate name matches, and the first hit is used. When none is found, an empty path
-            // is passed on.
-            var vehFile = Directory.GetFiles(folder, $"{fileName}*.VEH").FirstOrDefault() 
-                       ?? Directory.GetFiles(folder, $"{fileName}*.veh").FirstOrDefault() 
+            // The uppercase extension is tried first, then lowercase. A file named as the estimate,
+            // or as the estimate with one V, A or B added, matches, so another estimate whose name
+            // only starts with this one is not picked up. The first hit is used. When none is
+            // found, an empty path is passed on.
+            Func<string, bool> isSibling = f => Path.GetFileNameWithoutExtension(f)[fileName.Length..].ToUpper() is "" or "V" or "A" or "B";
+            var vehFile = Directory.GetFiles(folder, $"{fileName}*.VEH").FirstOrDefault(isSibling) 
+                       ?? Directory.GetFiles(folder, $"{fileName}*.veh").FirstOrDefault(isSibling) 
                        ?? "";
             var header = LinFileReader.ReadVehicleHeader(vehFile);
             
             // AD1 파일 정보 읽기 (클레임번호, 보험사 등) - 파일명이 대소문자 구별 없이 매칭되도록 처리
-            var ad1File = Directory.GetFiles(folder, $"{fileName}*.AD1").FirstOrDefault() 
-                       ?? Directory.GetFiles(folder, $"{fileName}*.ad1").FirstOrDefault() 
+            var ad1File = Directory.GetFiles(folder, $"{fileName}*.AD1").FirstOrDefault(isSibling) 
+                       ?? Directory.GetFiles(folder, $"{fileName}*.ad1").FirstOrDefault(isSibling) 
                        ?? "";
             LinFileReader.PopulateAd1Info(ad1File, header);
 

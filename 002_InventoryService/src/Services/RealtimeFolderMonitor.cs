@@ -56,8 +56,9 @@ public class RealtimeFolderMonitor : IDisposable
         string dir = Path.GetDirectoryName(e.FullPath) ?? "";
         string prefix = Path.GetFileNameWithoutExtension(e.Name);
         // A trailing V, A or B is stripped so that for example "EST1V.VEH" and "EST1.LIN" share
-        // one group key. A one-character name is kept as is.
-        if (prefix.Length > 1)
+        // one group key. A one-character name, and a LIN name, which is the estimate name itself,
+        // are kept as they are.
+        if (prefix.Length > 1 && ext != ".lin")
         {
             string last = prefix[^1..].ToUpper();
             if (last == "V" || last == "A" || last == "B")
@@ -105,8 +106,9 @@ public class RealtimeFolderMonitor : IDisposable
         string prefix = Path.GetFileName(basePath);
 
         string[] files;
+        // A listing that fails finds no LIN file, so the group is retried like one still missing it.
         try { files = Directory.GetFiles(dir); }
-        catch { return; }
+        catch { files = Array.Empty<string>(); }
 
         // The LIN file must match the prefix exactly, while ENV, VEH and AD1 only need to start
         // with it. This is because their names may carry the stripped suffix.
