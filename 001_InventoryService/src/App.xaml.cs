@@ -84,14 +84,11 @@ namespace InventoryService
 
         private void ShowCloudInventoryResults(System.Collections.Generic.IReadOnlyList<Models.InventoryMatchNotification> notifications)
         {
-            // If the results window is already open, it is brought to the front and the new
-            // notifications are not passed to it.
+            // If the results window is already open, it is replaced by one with the new
+            // notifications, because the caller resets the counters once they are shown.
             if (_inventoryResultsWindow != null && _inventoryResultsWindow.IsLoaded)
             {
-                _inventoryResultsWindow.Activate();
-                if (_inventoryResultsWindow.WindowState == System.Windows.WindowState.Minimized)
-                    _inventoryResultsWindow.WindowState = System.Windows.WindowState.Normal;
-                return;
+                _inventoryResultsWindow.Close();
             }
             _inventoryResultsWindow = new Views.InventoryResultsWindow(notifications);
             _inventoryResultsWindow.Closed += (s, e) => _inventoryResultsWindow = null;

@@ -30,13 +30,10 @@ namespace InventoryService.Migrations
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            // Down drops both tables. The parts table goes first because its rows reference
-            // ems_inventory_result.
-            migrationBuilder.DropTable(
-                name: "ems_inventory_result_parts");
-
-            migrationBuilder.DropTable(
-                name: "ems_inventory_result");
+            // Down removes only the column that Up added, so the stored results and parts stay.
+            migrationBuilder.DropColumn(
+                name: "description",
+                table: "ems_inventory_result_parts");
         }
 
         /// <inheritdoc />

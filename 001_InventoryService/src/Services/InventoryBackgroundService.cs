@@ -241,6 +241,11 @@ namespace InventoryService.Services
                 });
                 _lastNotificationTime = DateTime.Now;
             }
+            else
+            {
+                // Shown by the watch timer once the snooze ends.
+                _hasSnoozedNotificationPending = true;
+            }
         }
 
         public void ResetCounters()

@@ -60,8 +60,10 @@ namespace InventoryService.Services
                             double w = Convert.ToDouble(width);
                             double h = Convert.ToDouble(height);
 
-                            // Verify the window is on-screen
-                            if (IsOnScreen(l, t, w, h))
+                            // Verify the window is on-screen. The saved values are device-independent
+                            // units, so they are scaled to the screens' physical pixels first.
+                            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(window);
+                            if (IsOnScreen(l * dpi.DpiScaleX, t * dpi.DpiScaleY, w * dpi.DpiScaleX, h * dpi.DpiScaleY))
                             {
                                 window.Top = t;
                                 window.Left = l;
@@ -138,8 +140,8 @@ namespace InventoryService.Services
         }
 
         /// <summary>
-        /// Returns true if the rectangle overlaps any monitor's working area by even one pixel. The
-        /// doubles are truncated to int first.
+        /// Returns true if the rectangle, in physical pixels, overlaps any monitor's working area by
+        /// even one pixel. The doubles are truncated to int first.
         /// </summary>
         private static bool IsOnScreen(double left, double top, double width, double height)
         {

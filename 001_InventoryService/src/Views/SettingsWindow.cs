@@ -10,10 +10,10 @@ namespace InventoryService.Views;
 public partial class SettingsWindow : Window
 {
     /// <summary>
-    /// Resolved against the current working directory, not the executable's folder. It therefore
-    /// depends on where the process was started.
+    /// Resolved against the executable's folder, where App reads the settings from, so it does not
+    /// depend on where the process was started.
     /// </summary>
-    private readonly string _configPath = Path.Combine(Directory.GetCurrentDirectory(), "appsettings.json");
+    private readonly string _configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appsettings.json");
 
     public SettingsWindow()
     {

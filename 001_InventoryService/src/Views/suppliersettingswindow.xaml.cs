@@ -60,12 +60,17 @@ public partial class SupplierSettingsWindow : Window
             btnSaveSupplier.IsEnabled = false;
             btnDeleteSupplier.IsEnabled = false;
 
+            // Local preferences come from the registry, so they load even when a service call
+            // below fails and the local tab is never saved with blank fields.
+            LoadLocalPreferences();
             // Taxes must load before the company preferences, because binding the selected
             // supplier calls SetCompanyTaxFields, which reads _taxes. With the order reversed, the
             // first supplier shown would get an empty tax name and a rate of "0.0".
             await LoadTaxesAsync();
             await LoadCompanyPreferencesAsync();
-            LoadLocalPreferences();
+            // The company tab is enabled only once its fields hold the service's values, so a
+            // failed load never posts blank fields over them.
+            btnSaveCompany.IsEnabled = true;
         }
         catch (Exception ex)
         {
@@ -73,7 +78,6 @@ public partial class SupplierSettingsWindow : Window
         }
         finally
         {
-            btnSaveCompany.IsEnabled = true;
             btnSaveLocal.IsEnabled = true;
             // Save is re-enabled unconditionally. Delete depends on whether the bound supplier has
             // an Id.
@@ -216,10 +220,11 @@ public partial class SupplierSettingsWindow : Window
         }
         else
         {
-            // A non-success response resets to empty preferences. The dropdown then holds only the
-            // placeholder.
+            // A non-success response resets to empty preferences and fails the load, so the caller
+            // shows the error instead of empty data that a save would post back.
             _companyPreference = new InvoicePreferenceV2();
             _suppliers = new List<InvoicePreferenceSupplier>();
+            throw new HttpRequestException($"Failed to load company preferences. Code: {response.StatusCode}");
         }
 
         RefreshSupplierDropdown();
@@ -353,12 +358,17 @@ public partial class SupplierSettingsWindow : Window
                 var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 _taxes = JsonSerializer.Deserialize<List<Tax>>(json, options) ?? new List<Tax>();
             }
+            else
+            {
+                throw new HttpRequestException($"Failed to load taxes. Code: {response.StatusCode}");
+            }
         }
         catch (Exception ex)
         {
-            // A tax load failure is only written to the console. Loading continues with whatever
-            // _taxes held before.
+            // A tax load failure is written to the console and fails the load, so no supplier is
+            // shown, and then saved, with a blank tax name and rate.
             Console.WriteLine($"Error loading taxes: {ex.Message}");
+            throw;
         }
     }
 
