@@ -60,12 +60,13 @@ public class ScanningTests : IAsyncLifetime
     public async Task AFailedFileIsRetriedByTheNextScanBesideItsEarlierResult()
     {
         WriteEstimateWithOneMatch("EST305");
+        var lin = Path.Combine(_env.Folder, "EST305.LIN");
         await new InventoryScanner(_env.Config).RunScanAsync();
         // The estimate is written again and its upload fails: a failure row without a vehicle
         // header now stands beside the success row, newer than the file.
-        WriteEstimateWithOneMatch("EST305");
+        File.SetLastWriteTime(lin, DateTime.Now);
         RegistryService.SaveValue("ClientKey", "wrong-key");
-        await new InventoryScanner(_env.Config).ProcessSingleFileAsync(Path.Combine(_env.Folder, "EST305.LIN"));
+        await new InventoryScanner(_env.Config).ProcessSingleFileAsync(lin);
         RegistryService.SaveValue("ClientKey", TestEnvironment.ClientKey);
         var scanner = new InventoryScanner(_env.Config);
         var errors = new List<string>();
