@@ -262,16 +262,16 @@ namespace InventoryService
             supportMenu.DropDownItems.Add(viewCasesItem);
             contextMenu.Items.Add(supportMenu);
 
-            var pkPortalMenu = new ToolStripMenuItem("Service");
+            var serviceMenu = new ToolStripMenuItem("Service");
             
             var serviceStatusItem = new ToolStripMenuItem("Status: Starting") { Enabled = false };
             
             var restartItem = new ToolStripMenuItem("Restart Service");
             restartItem.Click += (s, args) => _backgroundService?.Restart();
 
-            var ms365PortalItem = new ToolStripMenuItem("Inventory");
+            var portalItem = new ToolStripMenuItem("Inventory");
             // An empty page path opens the portal landing page, with no redirect parameter.
-            ms365PortalItem.Click += async (s, args) => await OpenPortalPageAsync("");
+            portalItem.Click += async (s, args) => await OpenPortalPageAsync("");
 
             var invoicesItem = new ToolStripMenuItem("Invoice History");
             invoicesItem.Click += async (s, args) =>
@@ -299,12 +299,12 @@ namespace InventoryService
                 ShowInvoiceHistory();
             };
 
-            pkPortalMenu.DropDownItems.Add(serviceStatusItem);
-            pkPortalMenu.DropDownItems.Add(restartItem);
-            pkPortalMenu.DropDownItems.Add(ms365PortalItem);
-            pkPortalMenu.DropDownItems.Add(invoicesItem);
+            serviceMenu.DropDownItems.Add(serviceStatusItem);
+            serviceMenu.DropDownItems.Add(restartItem);
+            serviceMenu.DropDownItems.Add(portalItem);
+            serviceMenu.DropDownItems.Add(invoicesItem);
 
-            contextMenu.Items.Add(pkPortalMenu);
+            contextMenu.Items.Add(serviceMenu);
 
             // About Menu
             var aboutItem = new ToolStripMenuItem("About");

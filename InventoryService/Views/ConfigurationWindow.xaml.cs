@@ -43,7 +43,7 @@ namespace InventoryService.Views
                 {
                     regFolders = Services.RegistryService.ReadValue("SyncFolder");
                 }
-                string regRetention = Services.RegistryService.ReadValue("ScanInterval");
+                string regScanInterval = Services.RegistryService.ReadValue("ScanInterval");
 
                 txtClientId.Text = regId;
                 txtClientKey.Text = regKey;
@@ -60,8 +60,8 @@ namespace InventoryService.Views
                 }
                 // A ScanInterval that is blank, non-numeric or outside 10–30 is rewritten as "10",
                 // so opening this window can write to the registry even without saving.
-                if (string.IsNullOrWhiteSpace(regRetention) || !int.TryParse(regRetention, out int ret) 
-                    || ret < 10 || ret > 30)
+                if (string.IsNullOrWhiteSpace(regScanInterval) || !int.TryParse(regScanInterval, out int scanInterval) 
+                    || scanInterval < 10 || scanInterval > 30)
                 {
                     Services.RegistryService.SaveValue("ScanInterval", "10");
                 }

@@ -93,8 +93,8 @@ namespace InventoryService.Views
             _lineDescriptions.Clear();
             if (!string.IsNullOrWhiteSpace(uploadPayload))
             {
-                var options2 = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-                var sentVehicle = JsonSerializer.Deserialize<EmsVehicleDto>(uploadPayload, options2);
+                var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+                var sentVehicle = JsonSerializer.Deserialize<EmsVehicleDto>(uploadPayload, options);
                 if (sentVehicle?.PartsItemList is not null)
                 {
                     // Both branches fill the same per-line maps; only this one also totals
