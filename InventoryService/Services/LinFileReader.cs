@@ -139,7 +139,7 @@ public static class LinFileReader
                 byte fieldLen = br.ReadByte();
                 fs.Seek(15, SeekOrigin.Current);
 
-                descriptors.Add((name, currentOffset, (int)fieldLen));
+                descriptors.Add((name, currentOffset, fieldLen));
                 currentOffset += fieldLen;
             }
 
@@ -231,7 +231,7 @@ public static class LinFileReader
                 byte fieldLen = br.ReadByte();
                 fs.Seek(15, System.IO.SeekOrigin.Current);
 
-                descriptors.Add((name, currentOffset, (int)fieldLen));
+                descriptors.Add((name, currentOffset, fieldLen));
                 currentOffset += fieldLen;
             }
 

@@ -212,8 +212,8 @@ namespace InventoryService.Views
                 // ones saved.
                 Services.RegistryService.SaveValue("ClientKey", clientKey);
                 Services.RegistryService.SaveValue("SyncFolders", syncFolders);
-                // RetentionDays is written as a fixed 90 on every save.
-                Services.RegistryService.SaveValue("RetentionDays", 90.ToString());
+                // RetentionDays is written as the fixed default on every save.
+                Services.RegistryService.SaveValue("RetentionDays", Services.RegistryService.DefaultRetentionDays.ToString());
                 // "true"/"false" reads back as checked/unchecked through the load's
                 // case-insensitive "true" check.
                 Services.RegistryService.SaveValue("EnableRepeatNotification", enableRepeat ? "true" : "false");

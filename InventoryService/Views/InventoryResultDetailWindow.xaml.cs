@@ -167,13 +167,13 @@ namespace InventoryService.Views
                     var totalCount = (info.MatchResult?.Count ?? 0) + (info.VendorParts?.Count ?? 0);
                     var qty = _lineQtys.TryGetValue(lineNumber, out var lineQty) ? lineQty : 0;
                     // A zero quantity from the payload, or a line absent from it, falls back to
-                    // the first match's quantity, truncated to int.
+                    // the first match's quantity.
                     if (qty == 0)
                     {
                         if (info.MatchResult is not null && info.MatchResult.Count > 0)
-                            qty = (int)(info.MatchResult[0].Qty ?? 0);
+                            qty = info.MatchResult[0].Qty ?? 0;
                         else if (info.VendorParts is not null && info.VendorParts.Count > 0)
-                            qty = (int)(info.VendorParts[0].Qty ?? 0);
+                            qty = info.VendorParts[0].Qty ?? 0;
                     }
                     var pnToUse = !string.IsNullOrEmpty(partNumber) ? partNumber : (_linePartNumbers.TryGetValue(lineNumber, out var lpn) ? lpn : "");
                     summary.Add(new PartsSummaryItem
@@ -246,7 +246,7 @@ namespace InventoryService.Views
                                 Source = source,
                                 Name = name,
                                 Contact = contact,
-                                Qty = (int)(m.Qty ?? 0),
+                                Qty = m.Qty ?? 0,
                                 Price = (decimal)(m.ListPrice ?? 0),
                                 Cost = (decimal)(m.Cost ?? 0),
                                 Location = m.Location ?? ""
@@ -292,7 +292,7 @@ namespace InventoryService.Views
                                 Source = "VENDOR",
                                 Name = vendorName,
                                 Contact = vendorContact,
-                                Qty = (int)(v.Qty ?? 0),
+                                Qty = v.Qty ?? 0,
                                 Price = (decimal)(v.ListPrice ?? 0),
                                 Cost = (decimal)(v.Cost ?? 0),
                                 Location = v.Location ?? ""

@@ -101,8 +101,7 @@ namespace InventoryService.Views
 
         private void SupplierCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var selected = SupplierCombo.SelectedItem;
-            if (selected is InvoicePreferenceSupplier supplier)
+            if (SupplierCombo.SelectedItem is InvoicePreferenceSupplier supplier)
             {
                 SupplierProvinceText.Text = supplier.CompanyProvince;
                 
