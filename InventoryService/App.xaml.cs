@@ -114,7 +114,7 @@ namespace InventoryService
         {
             base.OnStartup(e);
 
-            // --- Step 1: Bootstrap logging BEFORE config is loaded ---
+            // Bootstrap logging BEFORE config is loaded
             // This ensures any crash during config load or DB init is captured in the log.
             var earlyEnv = System.Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT");
             if (string.IsNullOrWhiteSpace(earlyEnv))
@@ -125,10 +125,10 @@ namespace InventoryService
             InventoryService.Services.AppLogger.Initialize();
             InventoryService.Services.AppLogger.Info($"Application starting. Environment={earlyEnv}");
 
-            // --- Step 2: Start EstimateEngine BEFORE any DB operations ---
+            // Start EstimateEngine BEFORE any DB operations
             EnsureEngineRunning();
 
-            // --- Step 3: Load configuration ---
+            // Load configuration
             var configBuilder = new ConfigurationBuilder()
                 .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
                 .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)
@@ -139,10 +139,10 @@ namespace InventoryService
 
             InventoryService.Services.AppLogger.Info($"Configuration loaded. PkPortalBaseUrl={_configuration["Api:PkPortalBaseUrl"]}, PkApiBaseUrl={_configuration["Api:PkApiBaseUrl"]}");
 
-            // --- Step 4: Initialize PortalService with loaded configuration URLs ---
+            // Initialize PortalService with loaded configuration URLs
             _portalService = new PortalService(_configuration);
 
-            // --- Step 5: Determine the database path ---
+            // Determine the database path
             string? configDbPath = _configuration?["Database:Path"];
             // When no Database:Path is configured, the database lives under CommonApplicationData,
             // so one file is shared by all users on the machine. The folder is created if it is
@@ -159,7 +159,7 @@ namespace InventoryService
                 configDbPath = Path.Combine(commonPath, "estimate.db");
             }
 
-            // --- Step 6: Initialize InventoryContext ONCE with the definitive path ---
+            // Initialize InventoryContext ONCE with the definitive path
             InventoryService.Data.InventoryContext.Initialize(configDbPath);
 
             var contextMenu = new ContextMenuStrip();

@@ -45,7 +45,7 @@ namespace InventoryService.Views
             {
                 LoadingOverlay.Visibility = Visibility.Visible;
                 
-                // 1. Initialize UI with available data
+                // Initialize UI with available data
                 PartDetailText.Text = $"{_part.PartsNumber} - {_part.Description}";
                 LocationText.Text = _location;
                 InvoiceDateText.Text = DateTime.Now.ToString("yyyy-MM-dd");
@@ -62,7 +62,7 @@ namespace InventoryService.Views
                 ListPriceBox.Text = _part.Price?.ToString("F2") ?? "0.00";
                 CostBox.Text = "0.00"; // Placeholder
 
-                // 2. Load Async Data (Remote)
+                // Load Async Data (Remote)
                 var prefTask = _portalService.GetInvoicePreferenceV2Async();
                 var taxTask = _portalService.GetTaxRatesAsync();
                 
@@ -75,7 +75,7 @@ namespace InventoryService.Views
                 _preferences = await prefTask;
                 _allTaxes = await taxTask;
 
-                // 3. Apply Preferences
+                // Apply Preferences
                 if (_preferences != null && _preferences.Suppliers.Any())
                 {
                     SupplierCombo.ItemsSource = _preferences.Suppliers;
